@@ -204,7 +204,7 @@ public class MainForm : Form
     private void ChangeFolder()
     {
         using var d = new FolderBrowserDialog { Description = T("Where should the game be installed?", "Oyun nereye kurulsun?"),
-            UseDescriptionForTitle = true, SelectedPath = settings.InstallDir };
+            SelectedPath = settings.InstallDir };
         if (d.ShowDialog(this) != DialogResult.OK) return;
         string p = d.SelectedPath;
 

@@ -446,10 +446,10 @@ public class Updater
                                 }
                             }
                             if (data is null) { stop.Cancel(); throw new IOException("no clean copy of " + a.Hash + " anywhere"); }
-                            if (own) { var cut = batch.FindIndex(i => Hex(SHA256.HashData(data!.AsSpan((int)(chunks[i].Offset - a.Offset), chunks[i].Size))) != chunks[i].Hash); if (cut >= 0) batch = batch[..cut]; }
+                            if (own) { var cut = batch.FindIndex(i => Hex(SHA256.HashData(data!.AsSpan((int)(chunks[i].Offset - a.Offset), chunks[i].Size))) != chunks[i].Hash); if (cut >= 0) batch = batch.GetRange(0, cut); }
                             // identical boundaries, but one chunk differs inside: split it off
                             var bad = batch.FindIndex(i => Hex(SHA256.HashData(data.AsSpan((int)(chunks[i].Offset - a.Offset), chunks[i].Size))) != chunks[i].Hash);
-                            if (bad >= 0) batch = batch[..bad];
+                            if (bad >= 0) batch = batch.GetRange(0, bad);
                             for (var k = 0; k < batch.Count; k++)
                                 foreach (var pl in places[batch[k]]) { Write(pl, data.AsSpan((int)(chunks[batch[k]].Offset - a.Offset), chunks[batch[k]].Size)); }
                             foreach (var i in batch)
