@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 
 namespace PMHLauncher;
 
-static class Program
+public static class Program
 {
     public static string Version => typeof(Program).Assembly.GetName().Version!.ToString(3);
 
