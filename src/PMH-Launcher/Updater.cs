@@ -143,7 +143,7 @@ public class Updater
             var fresh = !File.Exists(p);
             using (var _ = new FileStream(p, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
                 if (_.Length != f.Size) _.SetLength(f.Size);
-            if (fresh) lock (stateLock) State.Partial.TryAdd(f.Path, []);
+            lock (stateLock) State.Partial.TryAdd(f.Path, []);
         }
         SaveState();
 
