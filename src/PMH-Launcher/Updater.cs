@@ -436,7 +436,7 @@ public class Updater
                                 try
                                 {
                                     var e = await Remote.GetV2Run(baseUrl, batch.Select(i => chunks[i].Hash), a.Size, chunks[batch[^1]].Offset + chunks[batch[^1]].Size - a.Offset, stop.Token);
-                                    var tmp = new byte[len];
+                                    var tmp = e.Bytes;
                                     if (e.Boundaries.Select(b => b - a.Offset).SequenceEqual(batch.Select(i => chunks[i].Offset - a.Offset).Concat(new[] { (long)len })))
                                         data = tmp;
                                 }

@@ -155,6 +155,7 @@ public sealed class Server : IDisposable
             else rs.StatusCode = 404;
         }
         catch (Exception e) { rs.StatusCode = 500; body = Encoding.UTF8.GetBytes(e.Message); }
+        Console.WriteLine($"{rq.HttpMethod} {path} {rs.StatusCode} {body?.Length ?? 0} bytes");
         try
         {
             if (body != null) { rs.ContentLength64 = body.Length; rs.OutputStream.Write(body, 0, body.Length); }
