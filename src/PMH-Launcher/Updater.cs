@@ -473,6 +473,7 @@ public class Updater
                     // Surface the real cause (a cancel cascade points at the bug, not the user).
                     var real = workers.Where(w => w.IsFaulted).Select(w => w.Exception!.InnerException).FirstOrDefault(e => e is not OperationCanceledException);
                     if (real != null && !ct.IsCancellationRequested) throw real;
+                    ct.ThrowIfCancellationRequested(); // the user's cancel, even where a worker turned it into "no clean copy"
                     throw;
                 }
                 jw.Dispose();
