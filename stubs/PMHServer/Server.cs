@@ -46,7 +46,8 @@ public sealed class Server : IDisposable
             var format = int.Parse(Opt("format", "1"));
             var paths = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal).ToList();
             string Rel(string p) => p.Substring(folder.Length + 1).Replace('\\', '/');
-            object manifest = format == 2 ? Manifest2(paths, Rel, version, o) : Manifest1(paths, Rel, version, o, long.Parse(Opt("chunk-size", "1048576")));
+            var prereq = o.TryGetValue("prereq", out var pr) ? pr : null;
+            object manifest = format == 2 ? Manifest2(paths, Rel, version, prereq) : Manifest1(paths, Rel, version, prereq, long.Parse(Opt("chunk-size", "1048576")));
             docs["/game/manifest.json"] = Encode(manifest);
             docs["/game/latest.json"] = Encode(new LatestInfo
             {
@@ -68,9 +69,9 @@ public sealed class Server : IDisposable
         Task.Run(Loop);
     }
 
-    Manifest Manifest1(List<string> paths, Func<string, string> rel, string version, Dictionary<string, string> o, long chunkSize)
+    Manifest Manifest1(List<string> paths, Func<string, string> rel, string version, string? prereq, long chunkSize)
     {
-        var m = new Manifest { Version = version, ChunkSize = chunkSize, Prereq = o.TryGetValue("prereq", out var p) ? p : null };
+        var m = new Manifest { Version = version, ChunkSize = chunkSize, Prereq = prereq };
         foreach (var path in paths)
         {
             var f = new ManifestFile { Path = rel(path), Size = new FileInfo(path).Length };
@@ -87,9 +88,9 @@ public sealed class Server : IDisposable
     }
 
     // Format 2: the launcher's own CDC; every distinct chunk is laid once, in order, into pack 0.
-    Manifest2 Manifest2(List<string> paths, Func<string, string> rel, string version, Dictionary<string, string> o)
+    Manifest2 Manifest2(List<string> paths, Func<string, string> rel, string version, string? prereq)
     {
-        var m = new Manifest2 { Format = 2, Version = version, Prereq = o.TryGetValue("prereq", out var p) ? p : null };
+        var m = new Manifest2 { Format = 2, Version = version, Prereq = prereq };
         var ids = new Dictionary<string, int>();
         long pack = 0;
         foreach (var path in paths)
