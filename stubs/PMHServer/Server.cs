@@ -4,7 +4,8 @@
 // Everything it serves is computed from the files it is given.
 //
 //   mono PMHServer.exe [--port 8080] [--format 1|2] [--version 1.0.0] [--chunk-size bytes] [--exe ZH2026.exe]
-//        [--args "..."] [--notes-en "..."] [--notes-tr "..."] [--prereq rel/path] [--launcher PMHLauncher.exe] FOLDER
+//        [--args "..."] [--notes-en "..."] [--notes-tr "..."] [--prereq rel/path] [--launcher PMHLauncher.exe]
+//        [--mirror https://...] FOLDER
 using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -54,6 +55,7 @@ public sealed class Server : IDisposable
                 Version = version, Format = format, Manifest = "game/manifest.json", Size = paths.Sum(p => new FileInfo(p).Length),
                 Exe = Opt("exe", "ZH2026.exe"), Args = Opt("args", ""),
                 NotesEn = o.TryGetValue("notes-en", out var en) ? en : null, NotesTr = o.TryGetValue("notes-tr", out var tr) ? tr : null,
+                Mirrors = o.TryGetValue("mirror", out var mi) ? [mi] : null,
             });
         }
         if (launcher != null)
