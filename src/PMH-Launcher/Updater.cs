@@ -442,7 +442,7 @@ public class Updater
                                 }
                                 catch
                                 {
-                                    if (own && attempt + 1 < roots.Length) { ownSlots.Release(); break; }
+                                    if (own && attempt + 1 < roots.Length) { ownSlots.Release(); }
                                 }
                             }
                             if (data is null) { stop.Cancel(); throw new IOException("no clean copy of " + a.Hash + " anywhere"); }
