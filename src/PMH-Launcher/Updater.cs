@@ -437,7 +437,8 @@ public class Updater
                                 {
                                     var e = await Remote.GetV2Run(baseUrl, batch.Select(i => chunks[i].Hash), a.Size, chunks[batch[^1]].Offset + chunks[batch[^1]].Size - a.Offset, stop.Token);
                                     var tmp = e.Bytes;
-                                    if (e.Boundaries.Select(b => b - a.Offset).SequenceEqual(batch.Select(i => chunks[i].Offset - a.Offset).Concat(new[] { (long)len })))
+                                    if (e.Boundaries.Select(b => b - a.Offset).SequenceEqual(batch.Select(i => chunks[i].Offset - a.Offset).Concat(new[] { (long)len }))
+                                        && Hex(SHA256.HashData(tmp.AsSpan(0, a.Size))) == a.Hash)
                                         data = tmp;
                                 }
                                 catch
@@ -446,10 +447,10 @@ public class Updater
                                 }
                             }
                             if (data is null) { stop.Cancel(); throw new IOException("no clean copy of " + a.Hash + " anywhere"); }
-                            if (own) { var cut = batch.FindIndex(i => Hex(SHA256.HashData(data!.AsSpan((int)(chunks[i].Offset - a.Offset), chunks[i].Size))) != chunks[i].Hash); if (cut >= 0) batch = batch.GetRange(0, cut); }
+                            if (own) { var cut = batch.FindIndex(i => Hex(SHA256.HashData(data!.AsSpan((int)(chunks[i].Offset - a.Offset), chunks[i].Size))) != chunks[i].Hash); if (cut >= 0) { queue.Enqueue(batch.GetRange(cut, batch.Count - cut)); batch = batch.GetRange(0, cut); } }
                             // identical boundaries, but one chunk differs inside: split it off
                             var bad = batch.FindIndex(i => Hex(SHA256.HashData(data.AsSpan((int)(chunks[i].Offset - a.Offset), chunks[i].Size))) != chunks[i].Hash);
-                            if (bad >= 0) batch = batch.GetRange(0, bad);
+                            if (bad >= 0) { queue.Enqueue(batch.GetRange(bad, batch.Count - bad)); batch = batch.GetRange(0, bad); }
                             for (var k = 0; k < batch.Count; k++)
                                 foreach (var pl in places[batch[k]]) { Write(pl, data.AsSpan((int)(chunks[batch[k]].Offset - a.Offset), chunks[batch[k]].Size)); }
                             foreach (var i in batch)
