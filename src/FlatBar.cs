@@ -10,9 +10,9 @@ public class FlatBar : Control
 
     protected override void OnPaint(PaintEventArgs e)
     {
-        using var b1 = new SolidBrush(Back);
-        e.Graphics.FillRectangle(b1, ClientRectangle);
-        using var b2 = new SolidBrush(Fore);
-        e.Graphics.FillRectangle(b2, 0, 0, (int)(Width * value), Height);
+        using var backBrush = new SolidBrush(Back);
+        e.Graphics.FillRectangle(backBrush, ClientRectangle);
+        using var foreBrush = new SolidBrush(Fore);
+        e.Graphics.FillRectangle(foreBrush, 0, 0, (int)(Width * value), Height);
     }
 }

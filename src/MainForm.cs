@@ -81,7 +81,7 @@ public class MainForm : Form
 
         Controls.AddRange(new Control[] { title, subtitle, versionLabel, notes, pathLabel, changeBtn, folderBtn,
             status, detail, bar, mainBtn, verifyBtn, cancelBtn, langBtn });
-        Resize += (_, _) => Layout2();
+        Resize += (_, _) => PlaceControls();
         Shown += async (_, _) => await Check();
         FormClosing += (_, e) =>
         {
@@ -90,11 +90,11 @@ public class MainForm : Form
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) e.Cancel = true;
             else cts?.Cancel();
         };
-        Layout2();
+        PlaceControls();
         Relabel();
     }
 
-    private void Layout2()
+    private void PlaceControls()
     {
         int w = ClientSize.Width, h = ClientSize.Height;
         langBtn.Location = new(w - 40 - langBtn.Width, 30);
@@ -139,7 +139,7 @@ public class MainForm : Form
             : T("Checking for updates...", "Güncellemeler denetleniyor...");
 
         UpdateButtons();
-        Layout2();
+        PlaceControls();
     }
 
     private bool Installed => updater?.State.Version is not null && File.Exists(ExePath);

@@ -141,8 +141,8 @@ public class Updater
             var p = Full(f.Path);
             Directory.CreateDirectory(Path.GetDirectoryName(p)!);
             var fresh = !File.Exists(p);
-            using (var _ = new FileStream(p, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
-                if (_.Length != f.Size) _.SetLength(f.Size);
+            using (var fs = new FileStream(p, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+                if (fs.Length != f.Size) fs.SetLength(f.Size);
             lock (stateLock) State.Partial.TryAdd(f.Path, []);
         }
         SaveState();
@@ -292,10 +292,10 @@ public class Updater
         {
             var full = Full(path);
             var list = new List<string>();
-            var fi2 = new FileInfo(full);
+            var fi = new FileInfo(full);
             Cdc.Scan(full, (h, o, n) => { list.Add($"{h}:{n}"); scanned += n; progress.Report(new("verify", scanned, Math.Max(scanTotal, 1), 0)); }, ct);
             cur[path] = list;
-            RecordV2(path, fi2.Length, fi2.LastWriteTimeUtc.Ticks, list);
+            RecordV2(path, fi.Length, fi.LastWriteTimeUtc.Ticks, list);
             if (DateTime.UtcNow - lastScanSave > TimeSpan.FromSeconds(20)) { lastScanSave = DateTime.UtcNow; SaveState(); }
         }
         SaveState();
@@ -338,8 +338,8 @@ public class Updater
             throw new IOException($"{drive.Name}: {(need >> 30) + 2} GB free space needed for this update, {drive.AvailableFreeSpace >> 30} GB free");
         foreach (var (f, tmp) in todo)
         {
-            using var _ = new FileStream(tmp, FileMode.OpenOrCreate, FileAccess.Write);
-            if (_.Length != f.Size) _.SetLength(f.Size);
+            using var fs = new FileStream(tmp, FileMode.OpenOrCreate, FileAccess.Write);
+            if (fs.Length != f.Size) fs.SetLength(f.Size);
         }
         var jw = new StreamWriter(journalPath, append: true) { AutoFlush = true };
 
@@ -394,12 +394,12 @@ public class Updater
             foreach (var ci in needFetch.OrderBy(i => chunks[i].Pack).ThenBy(i => chunks[i].Offset))
             {
                 var c = chunks[ci];
-                var cur2 = batches.Count > 0 ? batches[^1] : null;
-                if (cur2 != null)
+                var lastBatch = batches.Count > 0 ? batches[^1] : null;
+                if (lastBatch != null)
                 {
-                    var last = chunks[cur2[^1]];
-                    if (chunks[cur2[0]].Pack == c.Pack && last.Offset + last.Size == c.Offset && c.Offset + c.Size - chunks[cur2[0]].Offset <= 8 << 20)
-                    { cur2.Add(ci); continue; }
+                    var last = chunks[lastBatch[^1]];
+                    if (chunks[lastBatch[0]].Pack == c.Pack && last.Offset + last.Size == c.Offset && c.Offset + c.Size - chunks[lastBatch[0]].Offset <= 8 << 20)
+                    { lastBatch.Add(ci); continue; }
                 }
                 batches.Add([ci]);
             }
@@ -480,7 +480,7 @@ public class Updater
                 jw.Dispose();
                 Downloaded = total;
 
-                var n2 = 0;
+                var applied = 0;
                 foreach (var (f, tmp) in todo)
                 {
                     var dest = Full(f.Path);
@@ -488,7 +488,7 @@ public class Updater
                     File.Move(tmp, dest, true); // a stray prior install is replaced
                     var fi = new FileInfo(dest);
                     RecordV2(f.Path, f.Size, fi.LastWriteTimeUtc.Ticks, f.C.Select(i => $"{chunks[i].Hash}:{chunks[i].Size}").ToList());
-                    progress.Report(new("apply", ++n2, todo.Count, 0));
+                    progress.Report(new("apply", ++applied, todo.Count, 0));
                 }
                 SaveState();
                 Directory.Delete(newDir, true);
