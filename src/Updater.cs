@@ -140,7 +140,6 @@ public class Updater
         {
             var p = Full(f.Path);
             Directory.CreateDirectory(Path.GetDirectoryName(p)!);
-            var fresh = !File.Exists(p);
             using (var fs = new FileStream(p, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
                 if (fs.Length != f.Size) fs.SetLength(f.Size);
             lock (stateLock) State.Partial.TryAdd(f.Path, []);
@@ -436,10 +435,9 @@ public class Updater
                                 try
                                 {
                                     var e = await Remote.GetV2Run(baseUrl, batch.Select(i => chunks[i].Hash), a.Size, chunks[batch[^1]].Offset + chunks[batch[^1]].Size - a.Offset, stop.Token);
-                                    var tmp = e.Bytes;
                                     if (e.Boundaries.Select(b => b - a.Offset).SequenceEqual(batch.Select(i => chunks[i].Offset - a.Offset).Concat(new[] { (long)len }))
-                                        && Hex(SHA256.HashData(tmp.AsSpan(0, a.Size))) == a.Hash)
-                                        data = tmp;
+                                        && Hex(SHA256.HashData(e.Bytes.AsSpan(0, a.Size))) == a.Hash)
+                                        data = e.Bytes;
                                 }
                                 catch
                                 {
