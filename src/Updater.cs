@@ -445,7 +445,7 @@ public class Updater
                                 }
                             }
                             if (data is null) { stop.Cancel(); throw new IOException("no clean copy of " + a.Hash + " anywhere"); }
-                            if (own) { var cut = batch.FindIndex(i => Hex(SHA256.HashData(data!.AsSpan((int)(chunks[i].Offset - a.Offset), chunks[i].Size))) != chunks[i].Hash); if (cut >= 0) { queue.Enqueue(batch.GetRange(cut, batch.Count - cut)); batch = batch.GetRange(0, cut); } }
+                            if (own) { var cut = batch.FindIndex(i => Hex(SHA256.HashData(data.AsSpan((int)(chunks[i].Offset - a.Offset), chunks[i].Size))) != chunks[i].Hash); if (cut >= 0) { queue.Enqueue(batch.GetRange(cut, batch.Count - cut)); batch = batch.GetRange(0, cut); } }
                             // identical boundaries, but one chunk differs inside: split it off
                             var bad = batch.FindIndex(i => Hex(SHA256.HashData(data.AsSpan((int)(chunks[i].Offset - a.Offset), chunks[i].Size))) != chunks[i].Hash);
                             if (bad >= 0) { queue.Enqueue(batch.GetRange(bad, batch.Count - bad)); batch = batch.GetRange(0, bad); }
