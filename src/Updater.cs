@@ -434,10 +434,10 @@ public class Updater
                                 var baseUrl = roots[(wi + attempt) % roots.Length]; // round-robin, fail over
                                 try
                                 {
-                                    var e = await Remote.GetV2Run(baseUrl, batch.Select(i => chunks[i].Hash), a.Size, chunks[batch[^1]].Offset + chunks[batch[^1]].Size - a.Offset, stop.Token);
-                                    if (e.Boundaries.Select(b => b - a.Offset).SequenceEqual(batch.Select(i => chunks[i].Offset - a.Offset).Concat(new[] { (long)len }))
-                                        && Hex(SHA256.HashData(e.Bytes.AsSpan(0, a.Size))) == a.Hash)
-                                        data = e.Bytes;
+                                    var run = await Remote.GetV2Run(baseUrl, batch.Select(i => chunks[i].Hash), a.Size, chunks[batch[^1]].Offset + chunks[batch[^1]].Size - a.Offset, stop.Token);
+                                    if (run.Boundaries.Select(b => b - a.Offset).SequenceEqual(batch.Select(i => chunks[i].Offset - a.Offset).Concat(new[] { (long)len }))
+                                        && Hex(SHA256.HashData(run.Bytes.AsSpan(0, a.Size))) == a.Hash)
+                                        data = run.Bytes;
                                 }
                                 catch
                                 {
